@@ -17,6 +17,12 @@ public sealed record ConnServer(string Id, string Name, string Status, IReadOnly
         .Where(s => s.Id.Length > 0 && s.Status != "pending" && s.Tools.Count > 0).ToList();
 }
 
+// One tool a connected server offers, and whether it only reads.
+public sealed record ConnTool(string Name, string Detail, bool ReadOnly);
+
+// The tools picked from one connected server, by the server's id.
+public sealed record ConnPick(string Server, List<string> Tools);
+
 // The agent being made, in the wire shape agents.create takes.
 // Kept whole between uses, so filling the next agent in starts from these.
 public sealed class AgentDraft {

@@ -178,7 +178,7 @@ public sealed class SessionModel {
                 // are dropped.
                 return new AgentCard(
                     Id: Json.Str(c["id"]),
-                    Origin: isAgent ? (agent.Length == 0 ? "Agent" : agent) : "Research",
+                    Agent: isAgent ? (agent.Length == 0 ? "Agent" : agent) : "Research",
                     Kind: isAgent ? "" : Cap(kind),
                     Headline: Alias.Text(Json.Str(c["headline"]), aliases),
                     Body: Alias.Text(Json.Str(c["body"]), aliases),
@@ -189,7 +189,7 @@ public sealed class SessionModel {
                         .Where(s => s.Url.Length > 0).ToList(),
                     Verdict: Json.Str(c["verdict"]),
                     Start: Json.Int(c["start"]) ?? 0,
-                    Agent: isAgent);
+                    Added: isAgent);
             }).ToList();
         }
     }

@@ -5,8 +5,8 @@ namespace Evnenex.Core;
 /// The transport contract as pure functions, with no platform I/O.
 public static class Wire
 {
-    public const int Rate = 24000;
-    public const int Frame = 1920;
+    public const int SampleRate = 24000;
+    public const int FrameSamples = 1920;
     public const int Batch = 12;
     /// <summary>
     /// 24000 samples per second × 2 bytes per PCM16 sample.
