@@ -126,13 +126,13 @@ public sealed class Controller
         {
             switch (step)
             {
-                case CallStep.BeginCountdown:
+                case CallStep.CountdownBegan:
                     Log.Write($"call detected in {found!.App}: recording in 3 s unless cancelled");
                     Notice("start", $"Call detected in {found.App}",
                         "Recording all sides starts in 3 seconds. Click here (or the evnenex icon) to cancel.");
                     StartPreRoll();   // capture audio meanwhile; attached to the window only if it comes
                     break;
-                case CallStep.ReleaseCountdown:
+                case CallStep.CountdownEnded:
                     Log.Write("call ended before recording started");
                     AbandonPreRoll();
                     break;
@@ -140,11 +140,11 @@ public sealed class Controller
                     Log.Write("recording started by the call in " + found!.App);
                     Start($"{found.App} call");
                     break;
-                case CallStep.BeginFinish:
+                case CallStep.FinishBegan:
                     Log.Write("the call ended: finishing in 10 s unless kept");
                     Notice("end", "Call ended", "The recording finishes in 10 seconds. Click here to keep recording.");
                     break;
-                case CallStep.ReleaseFinish:
+                case CallStep.CallBack:
                     Log.Write("call came back: keep recording");
                     break;
                 case CallStep.Finish:
@@ -636,7 +636,7 @@ public sealed class Controller
     private void Render()
     {
         // the open windows follow the recording state
-        session?.SetRecording(link == null ? Rec.Idle : paused ? Rec.Paused : Rec.Recording);
+        session?.SetRecording(link == null ? Rec.Ended : paused ? Rec.Paused : Rec.Recording);
         PushPrefs();
         // The countdown takes over the tray only while nothing is recording.
         if (flow.Countdown is { } seconds && link == null)
@@ -649,11 +649,11 @@ public sealed class Controller
         var sides = callSide != null && micSide != null ? "the call and your microphone" : callSide != null ? "the call only" : "your microphone only";
         // Order matters: starting outranks paused, paused outranks the warnings, and a note shows
         // only when idle.
-        var state = starting ? TrayState.Busy
+        var state = starting ? TrayState.Starting
             : link != null && paused ? TrayState.Paused
             : link != null && (micSilent || warned) ? TrayState.Warning
             : link != null ? TrayState.Recording
-            : note != null ? TrayState.Attention : TrayState.Idle;
+            : note != null ? TrayState.Note : TrayState.Idle;
         var text = starting ? "Starting a session…"
             : link != null && paused ? "Paused — nothing is being recorded. Click to resume or stop."
             : link != null && micSilent ? "Recording, but Windows is giving evnenex silence from your microphone. Open the window and press Fix."
@@ -785,10 +785,15 @@ public sealed class Controller
             // Any answer other than a successful signedIn true leaves the current account as it
             // is. A failed check never signs out.
             if (!resp.IsSuccessStatusCode || !r.TryGetProperty("signedIn", out var s) || s.ValueKind != System.Text.Json.JsonValueKind.True) return;
-            // Video outranks audio, and audio outranks free.
-            var tier = r.TryGetProperty("keepVideo", out var kv) && kv.ValueKind == System.Text.Json.JsonValueKind.True ? "video"
-                : r.TryGetProperty("keepAudio", out var ka) && ka.ValueKind == System.Text.Json.JsonValueKind.True ? "audio" : "free";
-            SetAccount(tier);
+            // The account is its email ("" where it has none); its name labels the owner's speech,
+            // and the keeps are what the account keeps.
+            string Str(string k) => r.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString()! : "";
+            bool Is(string k) => r.TryGetProperty(k, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.True;
+            accountName = Str("name");
+            keepAudio = Is("keepAudio");
+            keepVideo = Is("keepVideo");
+            SetAccount(Str("email"));
+            PushPrefs();
         }
         catch (Exception e) { Log.Write("account: " + e.GetType().Name); }
     }
@@ -919,7 +924,7 @@ public sealed class Controller
         var prefs = CurrentPrefs();
         session?.SetPrefs(prefs);
         idleStore?.SetPrefs(prefs);
-        idleStore?.SetRecording(link == null ? Rec.Idle : paused ? Rec.Paused : Rec.Recording);
+        idleStore?.SetRecording(link == null ? Rec.Ended : paused ? Rec.Paused : Rec.Recording);
     }
 
     // One entry point for anything the window can flip: it holds no settings of its own.

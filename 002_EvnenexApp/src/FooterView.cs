@@ -65,7 +65,7 @@ internal sealed class FooterView : StackPanel
         body.Children.Add(Ui.Text(Headline(), 11.5, FontWeights.SemiBold));
         if (Subline() is { } sub)
         {
-            var subText = Ui.Text(sub, 10.5, foreground: Theme.Secondary);
+            var subText = Ui.Text(sub, 10.5, fg: Theme.Secondary);
             subText.TextTrimming = TextTrimming.CharacterEllipsis;
             body.Children.Add(subText);
         }
@@ -84,7 +84,7 @@ internal sealed class FooterView : StackPanel
         }
         else if (S.Account == null)
         {
-            var signIn = Ui.Pill("Sign in", () => S.OnSignIn(), filled: true);
+            var signIn = Ui.Pill("Sign in", () => S.OnSignIn(), primary: true);
             signIn.Margin = new Thickness(6, 0, 0, 0);
             actions.Children.Add(signIn);
         }
@@ -117,10 +117,10 @@ internal sealed class FooterView : StackPanel
             Grid.SetColumn(t, 1);
             row.Children.Add(t);
             var btns = new StackPanel { Orientation = Orientation.Horizontal };
-            btns.Children.Add(Ui.Btn(Ui.Text("Change", 11.5, foreground: Theme.Teal), () => S.ChangeEmail(),
+            btns.Children.Add(Ui.Btn(Ui.Text("Change", 11.5, fg: Theme.Teal), () => S.ChangeEmail(),
                 pad: new Thickness(6, 2, 6, 2)));
             // An empty address is what clears the emailed notes.
-            var off = Ui.Btn(Ui.Text("Turn off", 11.5, foreground: Theme.Teal), () => S.SetEmail(""),
+            var off = Ui.Btn(Ui.Text("Turn off", 11.5, fg: Theme.Teal), () => S.SetEmail(""),
                 pad: new Thickness(6, 2, 6, 2));
             off.IsEnabled = !S.EmailBusy;
             btns.Children.Add(off);
@@ -157,7 +157,7 @@ internal sealed class FooterView : StackPanel
         // The message shows under either state, for a set address as well as an unset one.
         if (S.EmailMessage.Length > 0)
         {
-            var message = Ui.Text(S.EmailMessage, 10.5, foreground: Theme.Red, selectable: true);
+            var message = Ui.Text(S.EmailMessage, 10.5, fg: Theme.Red, selectable: true);
             message.Margin = new Thickness(0, 3, 0, 0);
             col.Children.Add(message);
         }

@@ -52,6 +52,9 @@ public sealed class SessionStore
     public List<DisplayMeta> Displays { get; private set; } = new();
     public List<BusyAgent> Busy { get; private set; } = new();
     public bool Connected { get; private set; } = true;
+    /// <summary>The site's word on the session (its `status` event): a state and a notice.</summary>
+    public string StatusState { get; private set; } = "";
+    public string StatusNotice { get; private set; } = "";
     public string Toast { get; private set; } = "";
 
     /// <summary>The Ziggy tab's conversation.</summary>
@@ -200,6 +203,8 @@ public sealed class SessionStore
         Finished = model.Finished;
         Busy = model.Busy;
         Displays = model.Displays;
+        StatusState = model.StatusState;
+        StatusNotice = model.StatusNotice;
         // Aliases are handed to display models as a JSON string, or "" when the snapshot has none.
         var aliases = model.Snapshot["aliases"]?.ToJsonString() ?? "";
         foreach (var meta in Displays)

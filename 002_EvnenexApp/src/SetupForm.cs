@@ -79,7 +79,7 @@ sealed class SetupForm : ScrollViewer
             Grid.SetColumn(name, 1);
             row.Children.Add(name);
             var remove = Ui.Btn(Ui.Icon("\uE711", 10, Theme.Secondary), () => S.RemoveAgent(id),
-                pad: new Thickness(6, 4, 6, 4), title: "Remove from this session");
+                pad: new Thickness(6, 4, 6, 4), tip: "Remove from this session");
             // Removing is blocked while an add is in progress.
             remove.IsEnabled = !S.Adding;
             Grid.SetColumn(remove, 2);
@@ -146,7 +146,7 @@ sealed class SetupForm : ScrollViewer
         // Needs five non-space characters and no design in progress: "  hi  " trims to 2 and stays
         // disabled.
         void Sync() => go2.IsEnabled = !S.Designing && desc.Text.Trim().Length >= 5;
-        go2 = Ui.Pill(S.Designing ? "Working…" : "Set it up", () => S.DesignAgent(), fontSize: 12);
+        go2 = Ui.Pill(S.Designing ? "Working…" : "Set it up", () => S.DesignAgent(), size: 12);
         go2.Margin = new Thickness(8, 0, 0, 0);
         Grid.SetColumn(go2, 1);
         grid.Children.Add(go2);
@@ -209,7 +209,7 @@ sealed class SetupForm : ScrollViewer
         foreach (var (value, label) in new[] { ("often", "Often"), ("normal", "Now and then"), ("rarely", "Rarely") })
         {
             var v = value;
-            var b = Ui.Pill(label, () => { S.Draft.Pace = v; SyncPace(); }, fontSize: 12);
+            var b = Ui.Pill(label, () => { S.Draft.Pace = v; SyncPace(); }, size: 12);
             b.Margin = new Thickness(0, 0, 4, 0);
             paceButtons.Add((v, b));
             options.Children.Add(b);
@@ -333,8 +333,8 @@ sealed class SetupForm : ScrollViewer
     {
         var dock = new DockPanel();
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 0, 0) };
-        actions.Children.Add(Ui.Pill("Cancel", () => S.CloseSetup(), fontSize: 12));
-        addButton = Ui.Pill("Add to this session", () => S.AddAgent(), primary: true, fontSize: 12);
+        actions.Children.Add(Ui.Pill("Cancel", () => S.CloseSetup(), size: 12));
+        addButton = Ui.Pill("Add to this session", () => S.AddAgent(), primary: true, size: 12);
         addButton.Margin = new Thickness(8, 0, 0, 0);
         // Lets the disabled button still show its tooltip, which carries the reason it is
         // disabled.

@@ -18,8 +18,9 @@ internal static class Ui
     private static readonly Dictionary<double, ControlTemplate> templates = new();
 
     public static TextBlock Text(string s, double size = 13, FontWeight? weight = null,
-        Brush? fg = null, bool italic = false, bool wrap = false)
-        => new()
+        Brush? fg = null, bool italic = false, bool wrap = false, bool selectable = false)
+    {
+        var tb = new TextBlock
         {
             Text = s,
             FontSize = size,
@@ -28,6 +29,15 @@ internal static class Ui
             FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         };
+        if (selectable)
+        {
+            // A text block selects nothing, so a selectable one offers its whole text to copy.
+            var copy = new MenuItem { Header = "Copy" };
+            copy.Click += (_, _) => Shell.CopyText(tb.Text);
+            tb.ContextMenu = new ContextMenu { Items = { copy } };
+        }
+        return tb;
+    }
 
     public static TextBlock Icon(string glyph, double size = 12, Brush? fg = null)
         => new()
