@@ -49,15 +49,7 @@ internal sealed class SettingsView : ScrollViewer
         start.HorizontalAlignment = HorizontalAlignment.Left;
         start.IsEnabled = !S.Prefs.Starting;
         Ui.Add(col, start, 14);
-        if (S.Prefs.Starting)
-        {
-            var row = new StackPanel { Orientation = Orientation.Horizontal };
-            row.Children.Add(Ui.BusyDot(Theme.Teal));
-            var text = Ui.Text("Starting a session…", 12, fg: Theme.Secondary);
-            text.Margin = new Thickness(6, 0, 0, 0);
-            row.Children.Add(text);
-            col.Children.Add(row);
-        }
+        if (S.Prefs.Starting) col.Children.Add(MainColumn.Working("Starting a session…", Theme.Teal));
         if (S.Prefs.Note is { Length: > 0 } note) col.Children.Add(MainColumn.IconText(Glyph.Warning, note, Theme.Orange, wrap: true));
         return col;
     }

@@ -28,13 +28,8 @@ internal sealed class SetupView : DockPanel
         SetDock(divider, Dock.Top);
         Children.Add(divider);
         Children.Add(body);
-
-        var wait = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(16) };
-        wait.Children.Add(Ui.BusyDot(Theme.Teal));
-        var text = Ui.Text("Loading…", 12.5, fg: Theme.Secondary);
-        text.Margin = new Thickness(6, 0, 0, 0);
-        wait.Children.Add(text);
-        loading = wait;
+        loading = MainColumn.Working("Loading…", Theme.Teal);
+        loading.Margin = new Thickness(16);
         Refresh();
     }
 
