@@ -42,8 +42,9 @@ public class AudioSocketTests
         Thread.Sleep(600);
         link.Send(live, 0);
         site.Send("audio", """{"type":"pause"}""").Wait();
+        site.Send("audio", """{"type":"resume"}""").Wait();
         site.Send("audio", """{"type":"warning","text":"Recording stops in 5 minutes."}""").Wait();
-        Until(() => said.Count == 2);
+        Until(() => said.Count == 3);
         link.Finish();
         Until(() => site.Received["audio"].Contains("close"));
 
@@ -52,7 +53,7 @@ public class AudioSocketTests
         Assert.Equal(("preroll", 1), (Json.Str(announced["type"]), Json.Int(announced["seconds"])));
         Assert.InRange(Json.Int(announced["agoMs"])!.Value, 3000, 10000);
         Assert.Equal([sentEarly, Bin(live), """{"type":"endStream"}""", "close"], got[1..]);
-        Assert.Equal(["control: pause", "warning: Recording stops in 5 minutes."], said);
+        Assert.Equal(["control: pause", "control: resume", "warning: Recording stops in 5 minutes."], said);
         Assert.Equal(0, preRoll.Seconds);
         Assert.All(early, b => Assert.Equal(0, b));
     }
