@@ -59,6 +59,29 @@ public class AudioSocketTests
     }
 
     [Fact]
+    public void APreRollThatCannotBeSentNoLongerHoldsBackLiveAudio()
+    {
+        using var site = new Site();
+        var preRoll = new PreRoll();
+        var (link, said) = Linked(site, preRoll);
+        link.Send([1, 2], 0);
+        link.Send([3, 4], 0);
+        link.Start();
+        Until(() => site.Connected("audio"));
+        // The site closes while the pre-roll is going out, so its second batch cannot be sent.
+        site.Send("audio", """{"type":"ready"}""").Wait();
+        site.Close("audio", "Stopped from the page").Wait();
+        Until(() => said.Count == 1);
+        // Once the failed drain has ended, a new frame no longer waits in the pre-roll.
+        Until(() =>
+        {
+            preRoll.Discard();
+            link.Send([5, 6], 0);
+            return preRoll.Seconds == 0;
+        });
+    }
+
+    [Fact]
     public void TheSitesCloseReasonEndsTheSession()
     {
         using var site = new Site();

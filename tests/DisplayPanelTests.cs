@@ -34,6 +34,28 @@ public class DisplayPanelTests
     }
 
     [Fact]
+    public void AnEarlierFetchDoesNotReplaceACachedRevisionShownSince()
+    {
+        using var site = new Site();
+        var folder = $"/r/{Token}/displays/L1/";
+        site.Answer("GET", folder + "2.json", 200, """{"title":"Second","blocks":[]}""");
+        site.Answer("GET", folder + "1.json", 200, """{"title":"First","blocks":[]}""");
+        var store = Store(site);
+        store.Take("", """{"displays":{"L1":{"agent":"Skeptic","rev":2}}}""");
+        var m = store.DisplayModel("L1")!;
+        m.SetOpen(true);
+        Until(() => m.Display != null);
+        var changes = 0;
+        m.Changed += () => Interlocked.Increment(ref changes);
+
+        // Back to the first revision, then forward to the cached second before the first arrives.
+        m.Go(1);
+        m.Go(2);
+        Until(() => changes == 4);
+        Assert.Equal((2, "Second"), (m.Rev, m.Display!.Title));
+    }
+
+    [Fact]
     public void AFetchThatFailsIsShownAsFailed()
     {
         using var site = new Site();

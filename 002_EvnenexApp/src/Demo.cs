@@ -68,9 +68,9 @@ public static class Demo
         catch (Exception e)
         {
             // Writing the report can fail too, for instance when the folder could not be created.
-            // An IOException is dropped so the exit code is still returned.
+            // An IOException or a refused access is dropped so the exit code is still returned.
             try { File.WriteAllText(Path.Combine(folder, "error.txt"), e.ToString()); }
-            catch (IOException) { }
+            catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
             return 1;
         }
         finally

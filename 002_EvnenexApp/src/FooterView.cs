@@ -140,8 +140,8 @@ internal sealed class FooterView : StackPanel
             row.Children.Add(box);
 
             // Enter goes straight to Set without passing through the button's enabled state, so
-            // plausibility is checked again here.
-            void Set() { if (Keeping.Plausible(tb.Text)) S.SetEmail(tb.Text); }
+            // the busy state and plausibility are checked again here.
+            void Set() { if (!S.EmailBusy && Keeping.Plausible(tb.Text)) S.SetEmail(tb.Text); }
             var setButton = Ui.Pill("Set", Set);
             void Gate() => setButton.IsEnabled = !S.EmailBusy && Keeping.Plausible(tb.Text);
             setButton.Margin = new Thickness(6, 0, 0, 0);

@@ -91,7 +91,7 @@ public sealed class SseClient(Uri url) {
                     Connection?.Invoke(true);
                     using var stream = await resp.Content.ReadAsStreamAsync(cts.Token);
                     var buf = new byte[16 * 1024];
-                    while (g == _generation) {
+                    while (g == _generation && !_done) {
                         // No frame in ninety seconds is a dead socket, not a quiet page.
                         // Without this ReadAsync never returns and the client never redials.
                         using var idle = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
@@ -100,8 +100,8 @@ public sealed class SseClient(Uri url) {
                         // Zero bytes means the server closed the stream, which leads to a redial.
                         if (n == 0 || g != _generation) break;
                         foreach (var (type, data) in parser.Feed(buf.AsSpan(0, n))) {
-                            // The frame is still passed on. The outer loop then exits instead of
-                            // redialling.
+                            // The frame is still passed on. The stream is then closed and the outer
+                            // loop exits instead of redialling.
                             if (type.Length == 0 && data.Contains("\"finished\"")) _done = true;
                             Event?.Invoke(type, data);
                         }
@@ -205,6 +205,8 @@ public sealed class DisplayModel {
 
     private async void Load(int r) {
         if (_cache.TryGetValue(r, out var cached)) {
+            // A fetch still running for another revision must not replace this one.
+            ++generation;
             raw = cached;
             Display = cached.Aliased(nm);
             displayRev = r;
@@ -214,7 +216,7 @@ public sealed class DisplayModel {
         }
         var url = Core.Display.FileUrl(_site, _token, Meta.Id, r, _origins);
         if (url is null) { Failed = true; Changed?.Invoke(); return; }
-        // Only the newest fetch updates what is shown. Earlier fetches still fill the cache.
+        // Only the newest load updates what is shown. Earlier fetches still fill the cache.
         var g = ++generation;
         try {
             using var resp = await Api.Http.GetAsync(url);

@@ -59,8 +59,8 @@ public sealed class SessionLink
     public void Start() => socket.Start();
 
     /// <summary>
-    /// Live is set only under the gate and only once the pre-roll is empty, so no frame is appended
-    /// after the last drain.
+    /// Live is set only under the gate, once the pre-roll is empty or could not be delivered, so no
+    /// frame is appended after the last drain.
     /// </summary>
     public void Send(byte[] frame, long startUtcMs)
     {
@@ -119,6 +119,8 @@ public sealed class SessionLink
         catch (Exception e)
         {
             Log.Write("pre-roll: not delivered: " + e.GetType().Name);
+            // Live audio goes out directly from now on rather than piling up in the pre-roll.
+            lock (gate) { live = true; }
         }
     }
 

@@ -56,6 +56,7 @@ public sealed class SessionStore
     public string StatusState { get; private set; } = "";
     public string StatusNotice { get; private set; } = "";
     public string Toast { get; private set; } = "";
+    private int flashes;
 
     /// <summary>The Ziggy tab's conversation.</summary>
     public List<ChatEntry> Chat { get; private set; } = new();
@@ -344,12 +345,13 @@ public sealed class SessionStore
 
     public async void Flash(string text)
     {
+        var n = ++flashes;
         Toast = text;
         Fire();
         await Task.Delay(4000);
-        // A newer Flash replaces Toast, so this timer leaves that message alone for its own four
-        // seconds.
-        if (Toast == text) { Toast = ""; Fire(); }
+        // A newer Flash replaces Toast, even with the same text, so this timer leaves that message
+        // alone for its own four seconds.
+        if (n == flashes) { Toast = ""; Fire(); }
     }
 
     public void CopyLink()

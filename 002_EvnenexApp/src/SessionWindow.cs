@@ -359,7 +359,7 @@ public sealed class SessionWindowController
         if (!openDisplays.Contains(id)) openDisplays.Add(id);
         model.SetOpen(true);
         SyncDisplays();
-        panel.Show();
+        if (main.IsVisible && !IsMini) panel.Show();
     }
 
     private Rect DisplayStartFrame(string id)

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Evnenex.App;
@@ -13,6 +14,8 @@ public sealed class Tray : IDisposable
     readonly Dictionary<TrayState, Icon> icons = [];
     readonly Icon baseIcon;
     TrayState? shown;
+
+    [DllImport("user32.dll")] static extern bool DestroyIcon(nint handle);
 
     public event Action? Click;
     public event Action? NoticeClicked;
@@ -106,5 +109,8 @@ public sealed class Tray : IDisposable
         icon.Visible = false;
         icon.Dispose();
         menu.Dispose();
+        // The dotted icons wrap handles from GetHicon, which only DestroyIcon frees.
+        foreach (var i in icons.Values) { DestroyIcon(i.Handle); i.Dispose(); }
+        baseIcon.Dispose();
     }
 }

@@ -438,10 +438,14 @@ internal static class Ui
         };
 
         popup.Child = frame;
+        // While the popup is open the button takes no clicks, so the click that closes the popup
+        // does not open it again.
+        popup.Opened += (_, _) => btn!.IsHitTestVisible = false;
+        popup.Closed += (_, _) => btn!.IsHitTestVisible = true;
 
         void Open()
         {
-            // A second click on the button while the popup is open closes it.
+            // A second press of the button while the popup is open closes it.
             if (popup.IsOpen)
             {
                 popup.IsOpen = false;
