@@ -121,7 +121,9 @@ public sealed class SetupInfo {
     public string? Problem(AgentDraft d, int agentsInSession) {
         // The checks run in order, and only the first failing one is reported.
         if (d.Name.Trim().Length == 0) return "Give it a name.";
+        if (d.Name.Trim().Length > NameMax) return $"Keep the name to {NameMax} characters.";
         if (d.Instructions.Trim().Length < InstructionsMin) return "Say what it should do (at least 10 characters).";
+        if (d.Instructions.Trim().Length > InstructionsMax) return $"Say what it should do in at most {InstructionsMax} characters.";
         // Counts the agents already in the session. With 3 allowed and 3 present, a new one is
         // refused.
         if (agentsInSession >= PerSession) return $"A session can have {PerSession} agents. Remove one first.";

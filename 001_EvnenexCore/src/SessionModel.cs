@@ -264,6 +264,8 @@ public sealed class SessionModel {
             var bySection = new Dictionary<string, List<string>>();
             // TryAdd keeps the first section for a repeated id.
             foreach (var s in Json.List(rep["sections"])) bySection.TryAdd(Json.Str(s["id"]), Texts(s["items"]));
+            // A section with no text items counts as missing, so the next choice is taken.
+            List<string>? Some(string id) => bySection.GetValueOrDefault(id) is { Count: > 0 } items ? items : null;
             var output = new List<SummarySection>();
             void Add(string id, List<string>? items, bool checklist = false)
             {
@@ -274,18 +276,18 @@ public sealed class SessionModel {
             Add("summary", bySection.GetValueOrDefault("summary"));
             // Snapshot actions win over the report's "actions" section, which wins over its "next"
             // section.
-            Add("next", actionLines.Count > 0 ? actionLines : bySection.GetValueOrDefault("actions") ?? bySection.GetValueOrDefault("next"), true);
+            Add("next", actionLines.Count > 0 ? actionLines : Some("actions") ?? Some("next"), true);
             var decisions = Texts(Snapshot["decisions"]);
             // Snapshot decisions replace the report section only when non-empty.
             Add("decisions", decisions.Count == 0 ? bySection.GetValueOrDefault("decisions") : decisions);
-            Add("open", bySection.GetValueOrDefault("open") ?? bySection.GetValueOrDefault("questions"));
+            Add("open", Some("open") ?? Some("questions"));
             // Ids handled above, including "actions" and "questions", which are folded into other
-            // sections; the loop skips them.
+            // sections; the loop skips them, and adds a repeated id once.
             var built = new HashSet<string> { "summary", "actions", "next", "decisions", "open", "questions" };
             foreach (var s in Json.List(rep["sections"])) // whatever the summarizer added in extra sections
             {
                 string id = Json.Str(s["id"]);
-                if (!built.Contains(id)) Add(id, bySection.GetValueOrDefault(id));
+                if (built.Add(id)) Add(id, bySection.GetValueOrDefault(id));
             }
             return new SummaryModel(Json.Str(rep["title"]), output, false);
         }
