@@ -28,8 +28,9 @@ public class AudioSocketTests
         var preRoll = new PreRoll();
         var (link, said) = Linked(site, preRoll);
         byte[] early = [1, 2, 3, 4], live = [5, 6];
-        // The link zeroes pre-roll audio once it has gone out.
-        var sentEarly = Bin(early);
+        // The link zeroes pre-roll audio once it has gone out; on a slow machine the live frame
+        // may still land in the pre-roll.
+        var (sentEarly, sentLive) = (Bin(early), Bin(live));
         link.Send(early, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 3000);
         link.Start();
         Until(() => site.Connected("audio"));
@@ -52,7 +53,7 @@ public class AudioSocketTests
         var announced = Json.Obj(got[0])!;
         Assert.Equal(("preroll", 1), (Json.Str(announced["type"]), Json.Int(announced["seconds"])));
         Assert.InRange(Json.Int(announced["agoMs"])!.Value, 3000, 10000);
-        Assert.Equal([sentEarly, Bin(live), """{"type":"endStream"}""", "close"], got[1..]);
+        Assert.Equal([sentEarly, sentLive, """{"type":"endStream"}""", "close"], got[1..]);
         Assert.Equal(["control: pause", "control: resume", "warning: Recording stops in 5 minutes."], said);
         Assert.Equal(0, preRoll.Seconds);
         Assert.All(early, b => Assert.Equal(0, b));
