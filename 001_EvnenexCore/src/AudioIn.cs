@@ -21,13 +21,13 @@ public sealed class AudioIn {
         this.channels = channels;
         this.bits = bits;
         this.isFloat = isFloat;
-        if (rate != 24_000) {
+        if (rate != Wire.SampleRate) {
             resampler = new WdlResampler();
             // Interpolating, with two lowpass passes and no sinc filter.
             resampler.SetMode(true, 2, false, 64, 32);
             resampler.SetFilterParms(0.693f, 0.707f);
             resampler.SetFeedMode(true);   // the input count is given, the output follows
-            resampler.SetRates(rate, 24_000);
+            resampler.SetRates(rate, Wire.SampleRate);
         }
     }
 
@@ -52,7 +52,7 @@ public sealed class AudioIn {
         Array.Copy(mono, 0, src, offset, Math.Min(got, frames));
         // Room for the rate-scaled count plus 64 of slack. For example, 480 frames at 48 kHz give
         // 240 + 64 = 304.
-        var resampled = new float[frames * 24_000 / rate + 64];
+        var resampled = new float[frames * Wire.SampleRate / rate + 64];
         int wrote = resampler.ResampleOut(resampled, 0,
             Math.Min(got, frames), resampled.Length, 1);
         return resampled[..wrote];

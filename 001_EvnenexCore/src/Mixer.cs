@@ -33,7 +33,7 @@ public sealed class Mixer
         // run it ends.
         lock (gate) { edge = voice.Close(); name = voice.Summary(); total = voice.Frames; }
         if (edge is { } closing)
-            OwnerSpeech?.Invoke(false, now.AddSeconds(-(total - (closing.Frame + 1)) * 0.08));
+            OwnerSpeech?.Invoke(false, now.AddSeconds(-(total - (closing.Frame + 1)) * OwnerVoice.FrameSeconds));
         return name;
     }
 
@@ -62,14 +62,14 @@ public sealed class Mixer
     {
         List<OwnerVoice.Edge> edges = [];
         int total;
-        var pcm = new byte[12 * Wire.FrameSamples * 2];
+        var pcm = new byte[Wire.Batch * Wire.FrameSamples * 2];
         float absMic = 0;
         bool heard = false;
         bool? silent = null;
         (float c, float m)? stats = null;
         lock (gate)
         {
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < Wire.Batch; i++)
             {
                 var c = Take(call);
                 var m = Take(mic);
@@ -97,7 +97,7 @@ public sealed class Mixer
         // Handlers run after the lock is released, so they never hold gate.
         foreach (var edge in edges)
             OwnerSpeech?.Invoke(edge.Speaking,
-                now.AddSeconds(-(total - (edge.Speaking ? edge.Frame : edge.Frame + 1)) * 0.08));
+                now.AddSeconds(-(total - (edge.Speaking ? edge.Frame : edge.Frame + 1)) * OwnerVoice.FrameSeconds));
         if (silent is { } s) MicSilent?.Invoke(s);
         if (stats is { } peaks) Levels?.Invoke(peaks.c, peaks.m);
         return pcm;

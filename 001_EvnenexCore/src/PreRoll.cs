@@ -1,7 +1,7 @@
 namespace Evnenex.Core;
 
 /// <summary>A rolling buffer of the most recent audio frames.</summary>
-public sealed class PreRoll(int maxSeconds = 300)
+public sealed class PreRoll(int maxSeconds = Wire.PreRollMaxSeconds)
 {
     /// <summary>
     /// Every member takes this lock, so appends, drains and reads never interleave.
@@ -18,9 +18,9 @@ public sealed class PreRoll(int maxSeconds = 300)
         {
             batches.Add(new(frame, startUtcMs));
             bytes += frame.Length;
-            // Assumes 48000 bytes per second, so 300 s is 14,400,000 bytes. The newest batch is
-            // always kept, even when it alone is over the limit.
-            while (bytes > (long)maxSeconds * 48000 && batches.Count > 1)
+            // At Wire.BytesPerSecond, 300 s is 14,400,000 bytes. The newest batch is always kept,
+            // even when it alone is over the limit.
+            while (bytes > (long)maxSeconds * Wire.BytesPerSecond && batches.Count > 1)
             {
                 bytes -= batches[0].Data.Length;
                 // Zeroed before it is dropped, so trimmed audio does not linger in memory.
@@ -31,7 +31,7 @@ public sealed class PreRoll(int maxSeconds = 300)
     }
 
     /// <summary>Unflushed depth in seconds.</summary>
-    public double Seconds { get { lock (gate) { return bytes / 48000.0; } } }
+    public double Seconds { get { lock (gate) { return bytes / (double)Wire.BytesPerSecond; } } }
 
     /// <summary>Start time of the oldest unflushed batch; null when empty.</summary>
     public long? FirstStartUtcMs { get { lock (gate) { return batches.Count > 0 ? batches[0].StartUtcMs : null; } } }
@@ -63,7 +63,7 @@ public sealed class PreRoll(int maxSeconds = 300)
     }
 
     /// <summary>Whole seconds to announce: rounded up and clamped to 1..300.</summary>
-    public static int Announce(double seconds) => Math.Clamp((int)Math.Ceiling(seconds), 1, 300);
+    public static int Announce(double seconds) => Math.Clamp((int)Math.Ceiling(seconds), 1, Wire.PreRollMaxSeconds);
 
     public readonly record struct Batch(byte[] Data, long StartUtcMs);
 }

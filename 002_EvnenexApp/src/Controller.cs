@@ -66,7 +66,7 @@ public sealed class Controller
     /// <summary>
     /// This matches the 300 s the pre-roll log message states.
     /// </summary>
-    private readonly PreRoll preRoll = new(300);
+    private readonly PreRoll preRoll = new(Wire.PreRollMaxSeconds);
     private readonly List<(bool, DateTime)> heldSpeech = new();
     private readonly object speechGate = new();
     private readonly CallFlow flow = new();

@@ -96,9 +96,9 @@ public sealed class SessionLink
                 if (!announced)
                 {
                     announced = true;
-                    // The byte count divided by 48000 is logged as seconds, so 96,000 bytes reads
-                    // as 2.0 s.
-                    var seconds = batches.Sum(b => (long)b.Data.Length) / 48000d;
+                    // The byte count divided by BytesPerSecond is logged as seconds, so 96,000 bytes
+                    // reads as 2.0 s.
+                    var seconds = batches.Sum(b => (long)b.Data.Length) / (double)BytesPerSecond;
                     Log.Write($"pre-roll: sending {seconds:0.0} s of earlier audio before the live audio");
                     // The offset is how many milliseconds ago the oldest buffered frame started.
                     socket.SendText(PreRollMessage(PreRoll.Announce(seconds), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - batches[0].StartUtcMs));
