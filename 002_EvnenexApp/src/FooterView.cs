@@ -57,7 +57,7 @@ internal sealed class FooterView : StackPanel
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var mark = Ui.Icon(S.Info.Owned ? "\uE753" : "\uE74E", 12, S.Info.Owned ? Theme.Teal : Theme.Secondary);
+        var mark = Ui.Icon(S.Info.Owned ? Glyph.Cloud : Glyph.Save, 12, S.Info.Owned ? Theme.Teal : Theme.Secondary);
         mark.Margin = new Thickness(0, 0, 6, 0);
         g.Children.Add(mark);
 
@@ -108,7 +108,7 @@ internal sealed class FooterView : StackPanel
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var mark = Ui.Icon("\uE715", 11, Theme.Teal);
+            var mark = Ui.Icon(Glyph.Mail, 11, Theme.Teal);
             mark.Margin = new Thickness(0, 0, 6, 0);
             row.Children.Add(mark);
             var t = Ui.Text("Notes will be emailed to " + set, 11.5);

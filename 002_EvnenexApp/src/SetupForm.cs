@@ -71,14 +71,14 @@ sealed class SetupForm : ScrollViewer
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var icon = Ui.Icon("\uE77B", 13, Theme.Teal);
+            var icon = Ui.Icon(Glyph.Person, 13, Theme.Teal);
             icon.Margin = new Thickness(0, 0, 8, 0);
             row.Children.Add(icon);
             var name = Ui.Text(a.Name, 13);
             name.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(name, 1);
             row.Children.Add(name);
-            var remove = Ui.Btn(Ui.Icon("\uE711", 10, Theme.Secondary), () => S.RemoveAgent(id),
+            var remove = Ui.Btn(Ui.Icon(Glyph.Close, 10, Theme.Secondary), () => S.RemoveAgent(id),
                 pad: new Thickness(6, 4, 6, 4), tip: "Remove from this session");
             // Removing is blocked while an add is in progress.
             remove.IsEnabled = !S.Adding;
@@ -274,7 +274,7 @@ sealed class SetupForm : ScrollViewer
         int Chosen() => S.Draft.Connected.FirstOrDefault(c => c.Server == server.Id)?.Tools.Count ?? 0;
         // A server starts expanded only if at least one of its tools is already picked.
         var open = Chosen() > 0;
-        var chevron = Ui.Icon(open ? "\uE70D" : "\uE76C", 9, Theme.Secondary);
+        var chevron = Ui.Icon(open ? Glyph.ChevronDown : Glyph.ChevronRight, 9, Theme.Secondary);
         chevron.Margin = new Thickness(0, 0, 8, 0);
         var chosen = Ui.Text("", 10.5, null, Theme.Teal);
         chosen.VerticalAlignment = VerticalAlignment.Center;
@@ -321,7 +321,7 @@ sealed class SetupForm : ScrollViewer
         {
             open = !open;
             list.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
-            chevron.Text = open ? "\uE70D" : "\uE76C";
+            chevron.Text = open ? Glyph.ChevronDown : Glyph.ChevronRight;
         };
         var panel = new StackPanel();
         panel.Children.Add(toggle);

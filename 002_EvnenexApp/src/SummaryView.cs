@@ -36,14 +36,14 @@ internal sealed class SummaryView : ScrollViewer
         // The empty hint is added on top of whatever the model holds; the final tag and sections
         // below still build from the model.
         if (model.IsEmpty)
-            root.Children.Add(Ui.Empty("\uE8FD",
+            root.Children.Add(Ui.Empty(Glyph.List,
                 S.Finished ? "No notes for this session." :
                 "Notes appear here after about a minute and a half of talk, a running summary a few minutes in. After Stop, the final notes take a minute or so."));
 
         if (model.Final)
         {
             var tag = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
-            tag.Children.Add(Ui.Icon("\uE73E", 11, Theme.Teal));
+            tag.Children.Add(Ui.Icon(Glyph.Check, 11, Theme.Teal));
             var label = Ui.Text("Final notes", 11.5, FontWeights.Medium, Theme.Teal, selectable: false);
             label.Margin = new Thickness(5, 0, 0, 0);
             tag.Children.Add(label);

@@ -320,7 +320,7 @@ internal static class Ui
         box.SetValue(Border.BackgroundProperty, Brushes.Transparent);
 
         var tick = new FrameworkElementFactory(typeof(TextBlock)) { Name = "tick" };
-        tick.SetValue(TextBlock.TextProperty, "\uE73E");
+        tick.SetValue(TextBlock.TextProperty, Glyph.Check);
         tick.SetValue(TextBlock.FontFamilyProperty, Theme.IconFont);
         tick.SetValue(TextBlock.FontSizeProperty, 10d);
         tick.SetValue(TextBlock.ForegroundProperty, Theme.OnTeal);
@@ -401,7 +401,7 @@ internal static class Ui
 
         grid.Children.Add(label);
 
-        var caret = Icon("\uE70D", 9, Theme.Secondary);
+        var caret = Icon(Glyph.ChevronDown, 9, Theme.Secondary);
         caret.Margin = new Thickness(6, 0, 0, 0);
         Grid.SetColumn(caret, 1);
         grid.Children.Add(caret);
