@@ -24,7 +24,7 @@ public class CallTests
         ], "evnenex.exe");
 
         Assert.Equal("Teams", match!.App);
-        Assert.Equal(["ms-teams.exe"], match.Windows);
+        Assert.Equal(["ms-teams.exe"], match.Exes);
         Assert.Equal(["recorder.exe", "MSTeams_8wekyb3d8bbwe", "Zoom.exe"], names);
         // An exe row never matches a packaged hold, nor a package row a desktop one.
         Assert.Null(Found(new MicUse("zoom.exe", true, 1, 0)));

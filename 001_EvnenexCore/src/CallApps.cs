@@ -11,7 +11,7 @@ public static class CallApps
     /// names match as a prefix. Each row also lists the exe names that belong
     /// to that call.
     /// </summary>
-    public static readonly (string Match, string Label, string[] Eater)[] Table =
+    public static readonly (string Match, string Label, string[] Exes)[] Table =
     [
         ("zoom.exe", "Zoom", ["zoom.exe"]),
         ("teams.exe", "Teams", ["teams.exe"]),
@@ -66,7 +66,7 @@ public static class CallApps
     public static Call? Match(MicUse u)
     {
         var name = u.Name;
-        foreach (var (match, label, eater) in Table)
+        foreach (var (match, label, exes) in Table)
         {
             // Rows ending in ".exe" are desktop rows and need an exact name; all others are
             // package-family prefixes. Rows are tried in order and the first hit wins.
@@ -75,7 +75,7 @@ public static class CallApps
                 : u.Packaged && name.StartsWith(match, StringComparison.OrdinalIgnoreCase);
             // The row's exe list travels with the call, so several package or exe rows can share
             // one label.
-            if (hit) return new Call(label, u.Key, eater);
+            if (hit) return new Call(label, u.Key, exes);
         }
         return null;
     }
