@@ -252,13 +252,13 @@ public sealed class SessionModel {
                 // are plural, "question" → "Questions".
                 var order = KindOrder.Where(kinds.Contains)
                     .Concat(kinds.Except(KindOrder).OrderBy(k => k, StringComparer.Ordinal));
-                var out0 = new List<SummarySection>();
+                var sections = new List<SummarySection>();
                 // Actions lead as a checklist, ahead of the point kinds.
-                if (actionLines.Count > 0) out0.Add(new SummarySection("next", "Next steps", actionLines, true));
-                out0.AddRange(order.Select(k => new SummarySection("kind:" + k, Cap(k) + "s",
+                if (actionLines.Count > 0) sections.Add(new SummarySection("next", "Next steps", actionLines, true));
+                sections.AddRange(order.Select(k => new SummarySection("kind:" + k, Cap(k) + "s",
                     points.Where(p => Json.Str(p["kind"]) == k)
                         .Select(p => Json.Str(p["speaker"]) + " — " + Json.Str(p["text"])).ToList(), false)));
-                return new SummaryModel("", out0, false);
+                return new SummaryModel("", sections, false);
             }
 
             var bySection = new Dictionary<string, List<string>>();

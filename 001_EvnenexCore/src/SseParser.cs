@@ -19,7 +19,7 @@ public sealed class SseParser
     public List<(string Event, string Data)> Feed(ReadOnlySpan<byte> chunk)
     {
         foreach (var b in chunk) buffer.Add(b);
-        var out_ = new List<(string, string)>();
+        var events = new List<(string, string)>();
         while (true)
         {
             var i = buffer.IndexOf((byte)'\n');
@@ -34,7 +34,7 @@ public sealed class SseParser
             if (line.Length == 0)
             {
                 // blank line = event boundary
-                if (data.Count > 0) out_.Add((ev, string.Join("\n", data)));
+                if (data.Count > 0) events.Add((ev, string.Join("\n", data)));
                 ev = "";
                 data.Clear();
                 continue;
@@ -51,6 +51,6 @@ public sealed class SseParser
                 case "data": data.Add(val); break;
             }
         }
-        return out_;
+        return events;
     }
 }

@@ -112,14 +112,14 @@ public sealed class Controller
         var (found, who) = CallApps.Scan(ConsentStore.Read(), System.IO.Path.GetFileName(Shell.Exe));
         lastCall = found;
         screens?.SetCall(found);
-        var us = who.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        if (!us.SetEquals(micUsers))
+        var users = who.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (!users.SetEquals(micUsers))
         {
-            var gone = micUsers.Except(us).ToList();
+            var gone = micUsers.Except(users).ToList();
             if (gone.Count > 0) Log.Write("microphone released by: " + string.Join(", ", gone.Order()));
-            Log.Write("microphone in use by: " + (us.Count > 0 ? string.Join(", ", us.Order()) : "nobody")
-                      + (found == null && us.Count > 0 ? " (not a call app)" : ""));
-            micUsers = us;
+            Log.Write("microphone in use by: " + (users.Count > 0 ? string.Join(", ", users.Order()) : "nobody")
+                      + (found == null && users.Count > 0 ? " (not a call app)" : ""));
+            micUsers = users;
         }
         // One poll can yield several steps; they are handled in the order given.
         foreach (var step in flow.Step(DateTime.UtcNow, found, link != null, starting, Settings.AutoRecord))

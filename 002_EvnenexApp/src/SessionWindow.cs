@@ -296,16 +296,16 @@ public sealed class SessionWindowController
         bool dragged = false;
         mini.MouseLeftButtonDown += (_, e) =>
         {
-            // gm reports screen pixels while Left and Top are in DIPs, so the drag works on pixel
-            // deltas from the press point and divides by the DPI scale before adding to the DIP
-            // origin. At 150% scale, a 30 px move shifts the icon by 20 DIPs.
-            downAt = gm(); origin = new Point(mini.Left, mini.Top); dragged = false;
+            // MousePosition reports screen pixels while Left and Top are in DIPs, so the drag works
+            // on pixel deltas from the press point and divides by the DPI scale before adding to the
+            // DIP origin. At 150% scale, a 30 px move shifts the icon by 20 DIPs.
+            downAt = MousePosition(); origin = new Point(mini.Left, mini.Top); dragged = false;
             mini.CaptureMouse(); e.Handled = true;
         };
         mini.MouseMove += (_, _) =>
         {
             if (downAt is not { } d || !mini.IsMouseCaptured) return;
-            var n = gm();
+            var n = MousePosition();
             double dx = n.X - d.X, dy = n.Y - d.Y;
             // Movement of 3 px or less counts as a click. A click restores the main window on
             // release, and only a real drag moves the icon and saves its position.
@@ -521,17 +521,17 @@ public sealed class SessionWindowController
     {
         var parts = s.Split(',');
         if (parts.Length != count) return null;
-        var outv = new double[count];
+        var numbers = new double[count];
         for (int i = 0; i < count; i++)
         {
             // A wrong field count, or a NaN or infinite value, rejects the whole entry.
-            if (!double.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out outv[i])
-                || double.IsNaN(outv[i]) || double.IsInfinity(outv[i])) return null;
+            if (!double.TryParse(parts[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numbers[i])
+                || double.IsNaN(numbers[i]) || double.IsInfinity(numbers[i])) return null;
         }
-        return outv;
+        return numbers;
     }
 
-    internal static (int X, int Y) gm()
+    internal static (int X, int Y) MousePosition()
     {
         var p = System.Windows.Forms.Control.MousePosition;
         return (p.X, p.Y);

@@ -136,20 +136,21 @@ sealed class SetupForm : ScrollViewer
         var grid = new Grid { Margin = new Thickness(0, 6, 0, 0) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var box2 = Ui.Input(out var desc, "e.g. push back when someone gives a number without a source");
+        var descBox = Ui.Input(out var desc, "e.g. push back when someone gives a number without a source");
         // Set before TextChanged is attached, so loading the saved text does not call Sync while
-        // go2 is still null.
+        // designButton is still null.
         desc.Text = S.Describe;
-        grid.Children.Add(box2);
-        // Declared first so the local Sync can refer to it; Sync runs only after go2 is assigned.
-        Button go2 = null!;
+        grid.Children.Add(descBox);
+        // Declared first so the local Sync can refer to it; Sync runs only after designButton is
+        // assigned.
+        Button designButton = null!;
         // Needs five non-space characters and no design in progress: "  hi  " trims to 2 and stays
         // disabled.
-        void Sync() => go2.IsEnabled = !S.Designing && desc.Text.Trim().Length >= 5;
-        go2 = Ui.Pill(S.Designing ? "Working…" : "Set it up", () => S.DesignAgent(), size: 12);
-        go2.Margin = new Thickness(8, 0, 0, 0);
-        Grid.SetColumn(go2, 1);
-        grid.Children.Add(go2);
+        void Sync() => designButton.IsEnabled = !S.Designing && desc.Text.Trim().Length >= 5;
+        designButton = Ui.Pill(S.Designing ? "Working…" : "Set it up", () => S.DesignAgent(), size: 12);
+        designButton.Margin = new Thickness(8, 0, 0, 0);
+        Grid.SetColumn(designButton, 1);
+        grid.Children.Add(designButton);
         desc.TextChanged += (_, _) => { S.Describe = desc.Text; Sync(); };
         desc.KeyDown += (_, e) => { if (e.Key == Key.Enter) S.DesignAgent(); };
         Sync();

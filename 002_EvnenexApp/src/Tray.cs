@@ -85,9 +85,9 @@ public sealed class Tray : IDisposable
                 g.FillRectangle(bars, size.Width - d / 2 + d / 8, size.Height - d + d / 4, w, d / 2);
             }
         }
-        var i2 = Icon.FromHandle(bmp.GetHicon());
-        icons[state] = i2;
-        return i2;
+        var drawn = Icon.FromHandle(bmp.GetHicon());
+        icons[state] = drawn;
+        return drawn;
     }
 
     /// Opens the menu from code: through NotifyIcon's own private ShowContextMenu when it is
