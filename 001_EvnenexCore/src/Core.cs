@@ -78,7 +78,7 @@ public sealed record TurnRow(int Id, string Speaker, int Start, string Text, boo
 
     public static TurnRow? From(System.Text.Json.Nodes.JsonObject o) =>
         Json.Int(o["t"]) is { } id
-            ? Make(id, Json.Str(o["speaker"])!, (int)(Json.Int(o["start"]) ?? 0), Json.Str(o["text"])!)
+            ? Make(id, Json.Str(o["speaker"]), Json.Int(o["start"]) ?? 0, Json.Str(o["text"]))
             : null;
 }
 

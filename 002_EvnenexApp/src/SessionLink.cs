@@ -51,7 +51,7 @@ public sealed class SessionLink
             }
             if (msg is "pause" or "resume")
             {
-                Control?.Invoke(msg!);
+                Control?.Invoke(msg);
             }
         };
     }

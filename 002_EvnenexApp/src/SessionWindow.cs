@@ -280,7 +280,7 @@ public sealed class SessionWindowController
     private void UpdateTip()
     {
         if (!store.HasSession) { miniView.ToolTip = "evnenex"; return; }
-        string s = Evnenex.Core.SessionModel.Clock((long)(DateTime.Now - store.Info!.Started).TotalMilliseconds);
+        string s = Evnenex.Core.SessionModel.Clock((long)(DateTime.Now - store.Info.Started).TotalMilliseconds);
         switch (store.Rec)
         {
             case Rec.Recording: miniView.ToolTip = $"evnenex — Recording {s}"; break;

@@ -98,8 +98,7 @@ internal sealed class SettingsView : ScrollViewer
         var actions = new WrapPanel();
         foreach (var (glyph, text, action) in new[] { (Glyph.Globe, "Open the site", MenuAction.OpenSite), (Glyph.Down, "Get the latest version", MenuAction.Latest) })
         {
-            var a = action;
-            var b = Ui.Btn(MainColumn.IconText(glyph, text, Theme.Text), () => S.OnMenuAction(a), border: Theme.InputBorder);
+            var b = Ui.Btn(MainColumn.IconText(glyph, text, Theme.Text), () => S.OnMenuAction(action), border: Theme.InputBorder);
             b.Margin = new Thickness(0, 0, 6, 6);
             actions.Children.Add(b);
         }

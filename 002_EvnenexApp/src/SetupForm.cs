@@ -209,10 +209,9 @@ sealed class SetupForm : ScrollViewer
         var paceButtons = new System.Collections.Generic.List<(string Value, Button Button)>();
         foreach (var (value, label) in new[] { ("often", "Often"), ("normal", "Now and then"), ("rarely", "Rarely") })
         {
-            var v = value;
-            var b = Ui.Pill(label, () => { S.Draft.Pace = v; SyncPace(); }, size: 12);
+            var b = Ui.Pill(label, () => { S.Draft.Pace = value; SyncPace(); }, size: 12);
             b.Margin = new Thickness(0, 0, 4, 0);
-            paceButtons.Add((v, b));
+            paceButtons.Add((value, b));
             options.Children.Add(b);
         }
         // Highlights only the button whose value equals Draft.Pace; any other Pace leaves all
