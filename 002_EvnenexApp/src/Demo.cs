@@ -7,7 +7,7 @@ using Evnenex.Core;
 
 namespace Evnenex.App;
 
-/// <summary>--shots: screenshots of the windows from canned data, for the README and for
+/// <summary>--demo-shots: screenshots of the windows from canned data, for the README and for
 /// checking the UI without a tray, a microphone, a browser or a sign-in.</summary>
 public static class Demo
 {
