@@ -1,7 +1,5 @@
-using System.Runtime.Versioning;
 using System.Text.Json.Nodes;
 using Evnenex.Core;
-using Core = Evnenex.Core;
 
 namespace Evnenex.App;
 
